@@ -1,4 +1,3 @@
-using ACSetupWizard.Services;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -131,7 +130,7 @@ public sealed class MapArtifactActivator
                 return new MapActivationResult(
                     Changed: false,
                     recovered,
-                    cleanupPending: false,
+                    RecoveryCleanupPending: false,
                     activePack,
                     activeIdentity);
             }

@@ -211,6 +211,22 @@ public sealed class UninstallPrompt : CodexDialog
 {
     private readonly CheckBox _removeSettings;
 
+    public UninstallPrompt(string root, bool hasSettings) : base(
+        "Uninstall Soltedex",
+        "Remove Soltedex?",
+        "This removes Soltedex from " + root + ". Your Asheron's Call install is not touched.", 480)
+    {
+        _removeSettings = new CheckBox
+        {
+            Content = "Also remove my settings, logs and screenshots",
+            Margin = new Thickness(0, 0, 0, 12),
+            Visibility = hasSettings ? Visibility.Visible : Visibility.Collapsed,
+        };
+        AddContent(_removeSettings);
+        AddChoice("Remove", "remove", primary: true);
+        AddChoice("Cancel", "cancel", primary: false);
+    }
+
     public bool RemoveSettings => _removeSettings.IsChecked == true;
 }
 

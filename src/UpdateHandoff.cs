@@ -47,7 +47,7 @@ public static class UpdateHandoff
 
         var release = new PlayerReleaseManifest(
                                 pointer.Version, "",      // the hash belongs to the pointer
-                                pointer.Rehearsal, Size: updater.Files.Sum(file => file.Size),
+                                pointer.Rehearsal, SizeBytes: updater.Files.Sum(file => file.Size),
                                 Files: updater.Files);
         var plan    = new ReleasePlan(baseUri, pointer, release, bytes);
         // The size cap equals the sum of the file sizes, so a server sending more than the updater
