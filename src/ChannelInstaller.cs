@@ -97,7 +97,7 @@ public sealed class ChannelInstaller(HttpClient http)
     {
         string directory = PlayerLayout.VersionDirectory(root, version);
         try { return new InstallSeed(version, directory, PlayerRelease.ParseRelease(File.ReadAllBytes(Path.Combine(directory, "release.json")))); }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return null; }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException) { return null; }
     }
 
     /// <summary>
@@ -154,8 +154,8 @@ public sealed class ChannelInstaller(HttpClient http)
     }
 
     /// <summary>
-    /// Puts every file of the plan's release into directory: kept when in place, linked (copied: .NET has no
-    /// hard-link call) when the seed holds it, else built from the seed's pieces and the channel's objects.
+    /// Puts every file of the plan's release into directory: kept when in place, linked when the seed holds
+    /// it, else built from the seed's pieces and the channel's objects.
     /// Each file is written beside its place and moved there only when its SHA-256 matches.
     /// </summary>
     public async Task<DownloadSummary> DownloadAsync(ReleasePlan plan, string directory, int maxParallelFiles,
@@ -191,7 +191,7 @@ public sealed class ChannelInstaller(HttpClient http)
             string partial = target + ".partial";
             if (seed.File(file.Sha256) is { } source)
             {
-                File.Copy(source.Path, partial, overwrite: true);
+                PlayerLayout.LinkOrCopy(source.Path, partial);
                 if (await MatchesAsync(partial, file, ct))
                 {
                     File.Move(partial, target, overwrite: true);

@@ -177,7 +177,8 @@ public static class PlayerLayout
         return count;
     }
 
-    private static void LinkOrCopy(string source, string target)
+    /// <summary>A hard link where the file system makes one, else a copy.</summary>
+    internal static void LinkOrCopy(string source, string target)
     {
         File.Delete(target);
         if (!(OperatingSystem.IsWindows() && CreateHardLink(target, source, IntPtr.Zero)))
