@@ -11,9 +11,8 @@ public class StartOptionsTests
             "--map-manifest", "M", "--map-catalog", "G", "--map-import", "I", "--check-update",
             "--apply-update", "1.2.3", "--uninstall", "--quiet", "--remove-settings"]);
         Assert.True(o.Auto && o.AcceptTerms && o.CheckUpdate && o.Uninstall && o.Quiet && o.RemoveSettings);
-        Assert.Equal<string?>(["D", "R", "C", "K", "M", "G", "I", "1.2.3"],
-            [o.DatDir, o.Root, o.ChannelUrl, o.TrustKeyPath, o.MapManifestPathOrUrl, o.MapCatalogPathOrUrl,
-             o.MapImportDir, o.ApplyUpdate]);
+        Assert.Equal("D R C K M G I 1.2.3", string.Join(' ', o.DatDir, o.Root, o.ChannelUrl, o.TrustKeyPath,
+            o.MapManifestPathOrUrl, o.MapCatalogPathOrUrl, o.MapImportDir, o.ApplyUpdate));
     }
 
     [Fact]
