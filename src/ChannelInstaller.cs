@@ -376,12 +376,8 @@ public sealed class ChannelInstaller(HttpClient http)
         public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
     }
 
-    private static async Task<bool> MatchesAsync(string path, ReleaseFile file, CancellationToken ct)
-    {
-        if (!File.Exists(path) || new FileInfo(path).Length != file.Size) return false;
-        await using var stream = File.OpenRead(path);
-        return string.Equals(Convert.ToHexString(await SHA256.HashDataAsync(stream, ct)), file.Sha256, StringComparison.OrdinalIgnoreCase);
-    }
+    private static Task<bool> MatchesAsync(string path, ReleaseFile file, CancellationToken ct) =>
+        MapArtifactDownloader.FileMatchesAsync(path, file.Size, file.Sha256 ?? "", ct);
 
     private static Uri Under(Uri baseUri, string relative) =>
         new(baseUri.AbsoluteUri.EndsWith('/') ? baseUri : new Uri(baseUri.AbsoluteUri + "/"), relative);
