@@ -358,7 +358,7 @@ public partial class MainWindow : Window
         // The match ignores case, so "update" and "UPDATE" both answer Update.
         if (!string.IsNullOrEmpty(answer)
             && Enum.TryParse<UpdateAnswer>(answer, ignoreCase: true, out var parsed)) return parsed;
-        if (!string.IsNullOrEmpty(answer)) return UpdateAnswer.Play;   // an unknown value never prompts
+        if (Headless) return UpdateAnswer.Play;   // an unknown value, or --auto alone, never prompts
         var prompt = offer.Kind == OfferKind.Switch
             ? new UpdatePrompt(offer.Current, offer.Pointer.Version, offer.Settings.Channel, offer.CurrentChannel)
             : new UpdatePrompt(offer.Current, offer.Pointer.Version);

@@ -310,8 +310,9 @@ public sealed class MapArtifactActivator
             throw;
         }
 
-        // After commit, cleanup failures are reported as pending and not thrown. The activation is
-        // already durable, and the committed journal lets a later recovery finish the cleanup.
+        // After commit, cleanup failures and a cancelled cleanup are reported as pending and not
+        // thrown. The activation is already durable, and the committed journal lets a later
+        // recovery finish the cleanup.
         var cleanupPending = false;
         try
         {
@@ -328,6 +329,10 @@ public sealed class MapArtifactActivator
             cleanupPending = true;
         }
         catch (UnauthorizedAccessException)
+        {
+            cleanupPending = true;
+        }
+        catch (OperationCanceledException)
         {
             cleanupPending = true;
         }

@@ -44,7 +44,7 @@ public sealed class PackRunner {
         // phase starts and ends.
         psi.Environment["PYTHONUNBUFFERED"] = "1";
 
-        _proc = new Process { StartInfo = psi, EnableRaisingEvents = true };
+        using var proc = _proc = new Process { StartInfo = psi, EnableRaisingEvents = true };
         // Output and error handlers run on separate threads, so Line and Marker subscribers can be
         // called concurrently.
         _proc.OutputDataReceived += (_, a) => { if (a.Data != null) OnLine(a.Data); };
@@ -79,7 +79,8 @@ public sealed class PackRunner {
                 // /T ends the whole tree, so child processes the script spawned are stopped as
                 // well; Process.Kill without entireProcessTree would leave them running.
                 var psi = new ProcessStartInfo { FileName = "taskkill", Arguments = $"/PID {_proc.Id} /T /F", UseShellExecute = false, CreateNoWindow = true };
-                Process.Start(psi)?.WaitForExit(10000);
+                using var taskkill = Process.Start(psi);
+                taskkill?.WaitForExit(10000);
             }
         } catch (Exception) { }
     }

@@ -66,7 +66,7 @@ public static class UninstallCommand
             if (!options.Quiet)
                 CodexDialog.Message("Uninstall Soltedex", "Soltedex was not removed",
                     ex.Message + " The details are in " + LogPath + ".").ShowDialog();
-            exitCode = 1;
+            exitCode = Refused;   // "was not removed", as a refusal reports it
         }
 
         Log($"exit {exitCode}");
